@@ -369,7 +369,10 @@ namespace Selrivel.IPVSuite.Pop
 			_Transfer = false;
 
 			_MessageSize = _DataRetrieved.Length;
-			_MessageText = _DataRetrieved.Replace(_MessageHeaders, null);
+			// the header lines are the TOP reply without its status line and its "." terminator line
+			int headersStart = _MessageHeaders.IndexOf(_CRLF) + _CRLF.Length;
+			int headersEnd = _MessageHeaders.LastIndexOf("." + _CRLF);
+			_MessageText = _DataRetrieved.Replace(_MessageHeaders.Substring(headersStart, headersEnd - headersStart), null);
 
 			// reset
 			_ResponseTerminator = String.Empty;
