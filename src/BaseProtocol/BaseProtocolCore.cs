@@ -254,8 +254,8 @@ namespace Selrivel.IPVSuite.BaseProtocol
 				_Socket = new Socket(_AddressFamily, _SocketType, _ProtocolType);
 				_Socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, _Timeout);
 				_Socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, _Timeout);
-				// When ResolveAddress has failed, _EndPoint still holds its old value, which may
-				// be null; the exception that follows is reported through Error.
+				// When ResolveAddress has failed, _EndPoint is null, so Connect throws and that
+				// exception is reported through Error too; no connection is made.
 				_Socket.Connect(_EndPoint);
 				_Socket.Blocking = false;
 
@@ -305,6 +305,7 @@ namespace Selrivel.IPVSuite.BaseProtocol
 				}
 				catch(Exception e)
 				{
+					_EndPoint = null;
 					_ErrorMessage = e.Message;
 					this.FireErrorEvent();
 				}
