@@ -424,7 +424,8 @@ namespace Selrivel.IPVSuite.BaseProtocol
 						}
 					}
 					
-					if(_Transfer)
+					// A read that brought nothing is no packet, so it raises no Transfer event.
+					if(_Transfer && temp != 0)
 						this.FireTransferEvent();
 
 					if(_Configuration == Configurations.VerboseDebug)
