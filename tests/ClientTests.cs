@@ -163,10 +163,8 @@ namespace Selrivel.IPVSuite.Tests
 
 				Assert.Equal(reply, dayTime.Time);
 				Assert.Equal(new[] { new string('x', 100), new string('y', 100), new string('z', 50) }, packets);
-			}
-			using(ScriptedServer server = new ScriptedServer(reply, null, true))
-			{
-				DayTimeCore dayTime = Hook(new DayTimeCore());
+
+				dayTime = Hook(new DayTimeCore());
 				dayTime.Transfer += (sender, e) => dayTime.Interrupt();
 				dayTime.Connect("127.0.0.1", server.Port);
 				dayTime.GetTime();
