@@ -85,6 +85,25 @@ namespace Selrivel.IPVSuite.Tests
 		}
 
 		[Fact]
+		public void TimeoutInMillisecondsWaitsForALateReplyAndEndsItWhenTheServerStaysOpen()
+		{
+			using(ScriptedServer server = new ScriptedServer(null, line => { Thread.Sleep(300); return Plan; }, false))
+			{
+				FingerCore finger = Hook(new FingerCore());
+				finger.Timeout = 1000;
+				ManualResetEvent ended = new ManualResetEvent(false);
+				finger.EndSendQuery += (sender, e) => ended.Set();
+				finger.Connect("127.0.0.1", server.Port);
+				finger.Communication = BaseProtocolCore.Communications.Asynchronous;
+				finger.SendQuery("alice");
+
+				Assert.True(ended.WaitOne(10000));
+				Assert.Equal(Plan, finger.QueryInfo);
+				Assert.Empty(_Errors);
+			}
+		}
+
+		[Fact]
 		public void DisconnectRaisesEndDisconnect()
 		{
 			using(ScriptedServer server = new ScriptedServer("time\r\n", null, true))

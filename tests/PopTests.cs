@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading;
 using Selrivel.IPVSuite.Pop;
 using Xunit;
 
@@ -26,6 +27,7 @@ namespace Selrivel.IPVSuite.Tests
 				case "STAT": return _Deleted ? "+OK 2 218\r\n" : "+OK 3 327\r\n";
 				case "TOP 1 0": return Headers;
 				case "RETR 1": return Message;
+				case "TOP 9 0": return "-ERR There's no message 9.\r\n";
 				case "DELE 2": _Deleted = true; return "+OK Marked to be deleted.\r\n";
 				case "RSET": return "+OK\r\n";
 				case "QUIT": return "+OK Logging out.\r\n";
@@ -107,6 +109,30 @@ namespace Selrivel.IPVSuite.Tests
 
 				Assert.Null(retrieved);
 				Assert.Equal(new[] { "-ERR There's no message 0.\r\n" }, _Errors);
+			}
+		}
+
+		[Fact]
+		public void RejectedRetrieveRaisesErrorAndLaterCommandsStillEnd()
+		{
+			using(ScriptedServer server = Server())
+			{
+				PopCore pop = Connect(server, "alice", "secret");
+				pop.Communication = PopCore.Communications.Asynchronous;
+				ManualResetEvent ended = new ManualResetEvent(false);
+				int count = -1;
+				pop.Error += (sender, e) => ended.Set();
+				pop.EndDelete += (sender, e) => { count = e.MessageCount; ended.Set(); };
+				pop.Retrieve(9);
+
+				Assert.True(ended.WaitOne(10000));
+				Assert.Equal(new[] { "-ERR There's no message 9.\r\n" }, _Errors);
+
+				ended.Reset();
+				pop.Delete(2);
+
+				Assert.True(ended.WaitOne(10000));
+				Assert.Equal(2, count);
 			}
 		}
 

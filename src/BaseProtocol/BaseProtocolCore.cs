@@ -143,11 +143,12 @@ namespace Selrivel.IPVSuite.BaseProtocol
 		{ set {_RemotePort = value;} get {return _RemotePort;} }
 
 		/// <summary>
-		/// Timeout 0 maps to a poll timeout of -1 (wait forever); any other value is passed
-		/// unchanged to Poll and to the socket timeouts when ConnectEngine runs.
+		/// Timeout is in milliseconds. 0 maps to a poll timeout of -1 (wait forever); any other
+		/// value goes to Poll in microseconds and unchanged to the socket timeouts when
+		/// ConnectEngine runs.
 		/// </summary>
 		public int Timeout
-		{ set {_Timeout = value; if(_Timeout == 0) _PollTimeout = -1; else _PollTimeout = _Timeout;} get {return _Timeout;} }
+		{ set {_Timeout = value; if(_Timeout == 0) _PollTimeout = -1; else _PollTimeout = _Timeout * 1000;} get {return _Timeout;} }
 		
 		public int PacketSize
 		{ set {_PacketSize = value;} get {return _PacketSize;} }
@@ -383,13 +384,20 @@ namespace Selrivel.IPVSuite.BaseProtocol
 			{
 				StringBuilder SBuilder = new StringBuilder();
 				
-				int temp = 0;
+				// -1 until the first read, for which the Poll below waits
+				int temp = -1;
 
 				if(!_Socket.Poll(_PollTimeout, SelectMode.SelectRead))
 					return;
 
 				do
 				{
+					// After a read that brought nothing, wait for data rather than read again at once;
+					// a poll that times out, or a peer that has closed (readable with nothing to read),
+					// ends the reply.
+					if(temp == 0 && (!_Socket.Poll(_PollTimeout, SelectMode.SelectRead) || _Socket.Available == 0))
+						break;
+
 					// With a non-blocking socket, Available says how much can be read without
 					// waiting. When it is 0, the else branch asks for a zero-length read.
 					_TransferLength = _Socket.Available;
@@ -431,7 +439,10 @@ namespace Selrivel.IPVSuite.BaseProtocol
 					if(_Configuration == Configurations.VerboseDebug)
 						this.FireDebugEvent();
 				}
-				while(!_Interrupt && (temp != 0 || _PacketTransferred != string.Empty || SBuilder.ToString().IndexOf(_ResponseTerminator) == -1));
+				// A reply whose first line lacks the response code is a one-line error, which no
+				// terminator follows.
+				while(!_Interrupt && (temp != 0 || _PacketTransferred != string.Empty || (SBuilder.ToString().IndexOf(_ResponseTerminator) == -1
+					&& !(_CheckResponseCode && SBuilder.ToString().IndexOf(_CRLF) != -1 && !SBuilder.ToString().StartsWith(_ResponseCode)))));
 
 				_Interrupt = false;
 				// The whole reply is held in both fields, so the Debug event shows the same text

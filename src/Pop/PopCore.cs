@@ -346,6 +346,7 @@ namespace Selrivel.IPVSuite.Pop
 			if(!_ResponseStatus)
 			{
 
+				_ResponseTerminator = String.Empty;
 				return;
 			}
 
@@ -358,6 +359,10 @@ namespace Selrivel.IPVSuite.Pop
 			_Transfer = true;
 			RetrieveData();
 
+			// reset flag and terminator for next operations, whether or not the message came
+			_Transfer = false;
+			_ResponseTerminator = String.Empty;
+
 			if(!_ResponseStatus)
 			{
 
@@ -365,17 +370,11 @@ namespace Selrivel.IPVSuite.Pop
 
 			}
 
-			// reset flag for next operations
-			_Transfer = false;
-
 			_MessageSize = _DataRetrieved.Length;
 			// the header lines are the TOP reply without its status line and its "." terminator line
 			int headersStart = _MessageHeaders.IndexOf(_CRLF) + _CRLF.Length;
 			int headersEnd = _MessageHeaders.LastIndexOf("." + _CRLF);
 			_MessageText = _DataRetrieved.Replace(_MessageHeaders.Substring(headersStart, headersEnd - headersStart), null);
-
-			// reset
-			_ResponseTerminator = String.Empty;
 
 			FireEndRetrieveEvent();
 				
@@ -392,15 +391,16 @@ namespace Selrivel.IPVSuite.Pop
 
 			_Transfer = true;
 			RetrieveData();
+
+			// reset flag for next operations
+			_Transfer = false;
+
 			if(!_ResponseStatus)
 			{
 
 				return;
 
 			}
-
-			// reset flag for next operations
-			_Transfer = false;
 
 			_Buffer = _Encoder.GetBytes("STAT" + _CRLF);
 			SendData();
@@ -431,6 +431,8 @@ namespace Selrivel.IPVSuite.Pop
 
 			_Transfer = true;
 			RetrieveData();
+			_Transfer = false;
+
 			if(!_ResponseStatus)
 			{
 
@@ -438,7 +440,6 @@ namespace Selrivel.IPVSuite.Pop
 
 			}
 
-			_Transfer = false;
 			FireEndResetEvent();
 
 		}
