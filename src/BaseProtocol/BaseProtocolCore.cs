@@ -252,6 +252,9 @@ namespace Selrivel.IPVSuite.BaseProtocol
 			try
 			{
 				this.ResolveAddress();
+				// A socket from an earlier Connect, connected or not, is closed before it is replaced.
+				if(_Socket != null)
+					_Socket.Close();
 				_Socket = new Socket(_AddressFamily, _SocketType, _ProtocolType);
 				_Socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, _Timeout);
 				_Socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, _Timeout);
@@ -273,12 +276,19 @@ namespace Selrivel.IPVSuite.BaseProtocol
 		{
 			try
 			{
-				// Shutdown and Close run only on a connected socket, yet EndDisconnect fires
-				// either way.
-				if(_Socket != null && _Socket.Connected)
+				// Shutdown runs only on a connected socket, while Close runs on any socket, even when
+				// Shutdown throws; EndDisconnect fires either way when nothing throws.
+				if(_Socket != null)
 				{
-					_Socket.Shutdown(SocketShutdown.Both);
-					_Socket.Close();
+					try
+					{
+						if(_Socket.Connected)
+							_Socket.Shutdown(SocketShutdown.Both);
+					}
+					finally
+					{
+						_Socket.Close();
+					}
 				}
 				
 				this.FireEndDisconnectEvent();

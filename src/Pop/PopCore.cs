@@ -198,7 +198,9 @@ namespace Selrivel.IPVSuite.Pop
 
 				ResolveAddress();
 
-				// socket
+				// socket; one from an earlier Connect is closed first
+				if(_Socket != null)
+					_Socket.Close();
 				_Socket = new Socket(_AddressFamily, _SocketType, _ProtocolType);
 
 				// timeout for send and receive
@@ -303,9 +305,15 @@ namespace Selrivel.IPVSuite.Pop
 
 				RetrieveData();
 				
-				// close socket
-				_Socket.Shutdown(SocketShutdown.Both);
-				_Socket.Close();
+				// close socket, even when Shutdown throws on a dropped connection
+				try
+				{
+					_Socket.Shutdown(SocketShutdown.Both);
+				}
+				finally
+				{
+					_Socket.Close();
+				}
 
 				_MessageCount = 0;
 				_MessageSize = 0;
