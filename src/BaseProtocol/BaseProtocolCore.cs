@@ -397,6 +397,9 @@ namespace Selrivel.IPVSuite.BaseProtocol
 				// -1 until the first read, for which the Poll below waits
 				int temp = -1;
 
+				// the reply so far, taken once a pass for the loop's tests
+				string reply = string.Empty;
+
 				if(!_Socket.Poll(_PollTimeout, SelectMode.SelectRead))
 					return;
 
@@ -448,11 +451,13 @@ namespace Selrivel.IPVSuite.BaseProtocol
 
 					if(_Configuration == Configurations.VerboseDebug)
 						this.FireDebugEvent();
+
+					reply = SBuilder.ToString();
 				}
 				// A reply whose first line lacks the response code is a one-line error, which no
 				// terminator follows.
-				while(!_Interrupt && (temp != 0 || _PacketTransferred != string.Empty || (SBuilder.ToString().IndexOf(_ResponseTerminator) == -1
-					&& !(_CheckResponseCode && SBuilder.ToString().IndexOf(_CRLF) != -1 && !SBuilder.ToString().StartsWith(_ResponseCode)))));
+				while(!_Interrupt && (temp != 0 || _PacketTransferred != string.Empty || (reply.IndexOf(_ResponseTerminator) == -1
+					&& !(_CheckResponseCode && reply.IndexOf(_CRLF) != -1 && !reply.StartsWith(_ResponseCode)))));
 
 				_Interrupt = false;
 				// The whole reply is held in both fields, so the Debug event shows the same text
