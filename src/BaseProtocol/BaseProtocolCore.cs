@@ -331,7 +331,7 @@ namespace Selrivel.IPVSuite.BaseProtocol
 		{
 			try
 			{
-				int tl = 0;
+				int bytesLeft = 0;
 				_TransferLength = _Buffer.Length;
 				int i = 0;
 
@@ -344,9 +344,9 @@ namespace Selrivel.IPVSuite.BaseProtocol
 						break;
 					}
 
-					tl = _TransferLength - i;
+					bytesLeft = _TransferLength - i;
 
-					if(tl >= _PacketSize)
+					if(bytesLeft >= _PacketSize)
 					{
 						_Socket.SendTo(_Buffer, i, _PacketSize, SocketFlags.None ,_EndPoint);
 						_PacketTransferred = _Encoder.GetString(_Buffer, i, _PacketSize);
@@ -354,9 +354,9 @@ namespace Selrivel.IPVSuite.BaseProtocol
 					}
 					else
 					{
-						_Socket.SendTo(_Buffer, i, tl, SocketFlags.None ,_EndPoint);
-						_PacketTransferred = _Encoder.GetString(_Buffer, i, tl);
-						_TransferPosition += tl;
+						_Socket.SendTo(_Buffer, i, bytesLeft, SocketFlags.None ,_EndPoint);
+						_PacketTransferred = _Encoder.GetString(_Buffer, i, bytesLeft);
+						_TransferPosition += bytesLeft;
 					}
 				
 					if(_Transfer)
@@ -395,7 +395,7 @@ namespace Selrivel.IPVSuite.BaseProtocol
 				StringBuilder SBuilder = new StringBuilder();
 				
 				// -1 until the first read, for which the Poll below waits
-				int temp = -1;
+				int bytesRead = -1;
 
 				// the reply so far, taken once a pass for the loop's tests
 				string reply = string.Empty;
@@ -408,7 +408,7 @@ namespace Selrivel.IPVSuite.BaseProtocol
 					// After a read that brought nothing, wait for data rather than read again at once;
 					// a poll that times out, or a peer that has closed (readable with nothing to read),
 					// ends the reply.
-					if(temp == 0 && (!_Socket.Poll(_PollTimeout, SelectMode.SelectRead) || _Socket.Available == 0))
+					if(bytesRead == 0 && (!_Socket.Poll(_PollTimeout, SelectMode.SelectRead) || _Socket.Available == 0))
 						break;
 
 					// With a non-blocking socket, Available says how much can be read without
@@ -418,7 +418,7 @@ namespace Selrivel.IPVSuite.BaseProtocol
 					if(_PacketSize <= _TransferLength)
 					{
 						_Buffer = new byte[_PacketSize];
-						temp = _Socket.ReceiveFrom(_Buffer, 0, _PacketSize, SocketFlags.None, ref _EndPoint);
+						bytesRead = _Socket.ReceiveFrom(_Buffer, 0, _PacketSize, SocketFlags.None, ref _EndPoint);
 						_TransferPosition += _PacketSize;
 						_PacketTransferred = _Encoder.GetString(_Buffer, 0, _Buffer.Length);
 						SBuilder.Append(_PacketTransferred);
@@ -428,7 +428,7 @@ namespace Selrivel.IPVSuite.BaseProtocol
 						try
 						{
 							_Buffer = new byte[_TransferLength];
-							temp = _Socket.ReceiveFrom(_Buffer, 0, _TransferLength, SocketFlags.None, ref _EndPoint);
+							bytesRead = _Socket.ReceiveFrom(_Buffer, 0, _TransferLength, SocketFlags.None, ref _EndPoint);
 							_TransferPosition += _TransferLength;
 							_PacketTransferred = _Encoder.GetString(_Buffer, 0, _Buffer.Length);
 							SBuilder.Append(_PacketTransferred);
@@ -438,7 +438,7 @@ namespace Selrivel.IPVSuite.BaseProtocol
 							// A failed read in the smaller branch counts as end of data rather
 							// than an error; the outer catch handles failures in the full-packet
 							// branch.
-							temp = 0;
+							bytesRead = 0;
 
 							if(_ClearPacketTransferred)
 								_PacketTransferred = string.Empty;
@@ -446,7 +446,7 @@ namespace Selrivel.IPVSuite.BaseProtocol
 					}
 					
 					// A read that brought nothing is no packet, so it raises no Transfer event.
-					if(_Transfer && temp != 0)
+					if(_Transfer && bytesRead != 0)
 						this.FireTransferEvent();
 
 					if(_Configuration == Configurations.VerboseDebug)
@@ -456,7 +456,7 @@ namespace Selrivel.IPVSuite.BaseProtocol
 				}
 				// A reply whose first line lacks the response code is a one-line error, which no
 				// terminator follows.
-				while(!_Interrupt && (temp != 0 || _PacketTransferred != string.Empty || (reply.IndexOf(_ResponseTerminator) == -1
+				while(!_Interrupt && (bytesRead != 0 || _PacketTransferred != string.Empty || (reply.IndexOf(_ResponseTerminator) == -1
 					&& !(_CheckResponseCode && reply.IndexOf(_CRLF) != -1 && !reply.StartsWith(_ResponseCode)))));
 
 				_Interrupt = false;
