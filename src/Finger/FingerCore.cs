@@ -92,7 +92,7 @@ namespace Selrivel.IPVSuite.Finger
 			_ClearPacketTransferred = false;
 			_CheckResponseCode = false;
 			
-			_ResponseTerminator = string.Empty;;
+			_ResponseTerminator = string.Empty;
 			
 			_EventArgs = new EventArgs();
 		}

@@ -93,7 +93,7 @@ namespace Selrivel.IPVSuite.Gopher
 			_ClearPacketTransferred = false;
 			_CheckResponseCode = false;
 			
-			_ResponseTerminator = string.Empty;;
+			_ResponseTerminator = string.Empty;
 			
 			_EventArgs = new EventArgs();
 		}
