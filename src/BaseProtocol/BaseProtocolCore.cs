@@ -397,8 +397,8 @@ namespace Selrivel.IPVSuite.BaseProtocol
 				// -1 until the first read, for which the Poll below waits
 				int bytesRead = -1;
 
-				// the reply so far, taken once a pass for the loop's tests
-				string reply = string.Empty;
+				// the reply so far, taken only when the loop's test reaches it
+				string reply;
 
 				if(!_Socket.Poll(_PollTimeout, SelectMode.SelectRead))
 					return;
@@ -451,12 +451,10 @@ namespace Selrivel.IPVSuite.BaseProtocol
 
 					if(_Configuration == Configurations.VerboseDebug)
 						this.FireDebugEvent();
-
-					reply = SBuilder.ToString();
 				}
 				// A reply whose first line lacks the response code is a one-line error, which no
 				// terminator follows.
-				while(!_Interrupt && (bytesRead != 0 || _PacketTransferred != string.Empty || (reply.IndexOf(_ResponseTerminator) == -1
+				while(!_Interrupt && (bytesRead != 0 || _PacketTransferred != string.Empty || ((reply = SBuilder.ToString()).IndexOf(_ResponseTerminator) == -1
 					&& !(_CheckResponseCode && reply.IndexOf(_CRLF) != -1 && !reply.StartsWith(_ResponseCode)))));
 
 				_Interrupt = false;
